@@ -3,7 +3,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using TellaTra.Mobile_Version_Source_Code;
 using Microsoft.Maui.ApplicationModel.Communication;
 using Microsoft.Maui.Graphics;
 

@@ -5,9 +5,6 @@ using System.Net;
 using System.Threading.Tasks;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
-using Windows.UI.WebUI;
-using TellaTra.Popups;
-using CommunityToolkit.Maui.Models;
 using Microsoft.Maui.ApplicationModel;
 
 

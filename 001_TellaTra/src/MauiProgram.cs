@@ -1,0 +1,14 @@
+using CommunityToolkit.Maui;
+
+namespace TellaTra
+{
+    public static class MauiProgram
+    {
+        public static MauiApp CreateMauiApp()
+        {
+            var builder = MauiApp.CreateBuilder();
+            builder.UseMauiApp<App>().UseMauiCommunityToolkit();
+            return builder.Build();
+        }
+    }
+}
