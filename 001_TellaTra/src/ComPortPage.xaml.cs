@@ -90,7 +90,7 @@ public partial class ComPortPage : ContentPage
         // OnConnect is queued to the main thread, so it runs after this handler returns.
         MainThread.BeginInvokeOnMainThread(()=>
         {
-          App.ComPort!.dataManagerClass!.OnConnect(CTS, tpConnect: "ComPort", NeedReadBoardInfo:true);
+          App.ComPort!.dataManagerClass!.OnConnect(CTS, "ComPort", true);
         });
       }
       else

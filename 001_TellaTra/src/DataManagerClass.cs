@@ -296,7 +296,7 @@ namespace TellaTra
                 App.ModuleClass.GetType().GetMethod("GetAnswer").Invoke(App.ModuleClass, new object[] { result });
             }
         }     
-        public (ushort[], ushort) ConvertStringToUInt16Array(string input)
+        public static (ushort[], ushort) ConvertStringToUInt16Array(string input)
         {
 
             // Если строка NULL или пустая, вернуть массив с одним нулевым элементом
