@@ -137,6 +137,23 @@ public sealed class Session : IDisposable
 		return null;
 	}
 
+	/// <summary>Sends a command and waits until the progress popup it opens has closed.</summary>
+	public string Done(string command)
+	{
+		Send(command);
+		return WaitUntil(screen => !screen.Contains("--- popup"), "the popup closed after " + command);
+	}
+
+	/// <summary>Connects over TCP/IP and waits for the module's settings to load.</summary>
+	public static Session Connected(params string[] options)
+	{
+		var app = new Session();
+		app.ConnectTcp(options);
+		app.WaitFor("Flyout: GSM терминал");
+		app.WaitUntil(screen => !screen.Contains("--- popup"), "the settings loaded");
+		return app;
+	}
+
 	/// <summary>Waits for an alert and returns its line.</summary>
 	public string Alert(string text, int seconds = 20)
 	{
