@@ -250,36 +250,20 @@ namespace DorleZo
         public void CloseConnect_OnMenuItemClicked(object sender, System.EventArgs e)
         {
             // The work runs on a pool thread, so the click handler returns at once; the
-            // disconnect, settings reset and navigation all happen after it.
+            // disconnect and the navigation happen after it.
             Task.Run(async () =>
             {
 
                 System.Diagnostics.Debug.WriteLine("Operations: Closing connect");
 
-                // отключаемся
-                MainPage.bluetoothClient?.Disconnect();
-
-                // очищаем текущий адрес устройства, который к которому подключались, иначе если просто закрыть menu,
-                // то при следующем подключении опять откроется меню
-                var settings = MainPage.dbDevice?.GetSettingsAsync().Result;
-                // Settings are missing when no device database exists; then only the disconnect
-                // and navigation run.
-                if ( settings != null )
-                {
-                    // Clearing the stored device id, address and name keeps the next start from
-                    // reconnecting to this device straight away.
-                    settings.BluetoothDeviceId = null;
-                    settings.BluetoothDeviceAddress = null;
-                    settings.BluetoothDeviceName = null;
-                    // The save is not awaited, so navigation can happen before it completes.
-                    MainPage.dbDevice?.SaveSettingsAsync(settings);
-                }
+                // отключаемся (окно получает страницу подключения, поэтому в UI-потоке)
+                await MainThread.InvokeOnMainThreadAsync(() => closeConnect());
 
                 // Short pause after the disconnect before leaving the page.
                 await Task.Delay(200);
 
                 // выходим на страницу сканирования устройств с закрытием предыдущих страниц
-                await Current.GoToAsync("//MainPage");
+                await MainThread.InvokeOnMainThreadAsync(() => Current.GoToAsync("//MainPage"));
             });
         }
 
@@ -302,7 +286,7 @@ namespace DorleZo
                 System.Diagnostics.Debug.WriteLine("Operations: Closing app");
 
                 // отключаемся
-                MainPage.bluetoothClient?.Disconnect();
+                await MainThread.InvokeOnMainThreadAsync(() => closeConnect());
 
                 await Task.Delay(200);
 

@@ -3,7 +3,6 @@ using System;
 using System.ComponentModel.Design;
 using System.Linq;
 using System.Text;
-using static DorleZo.App;
 using static DorleZo.Views.GSMTerminalPage;
 
 namespace DorleZo.Views

@@ -1,4 +1,5 @@
 using DorleZo.Models;
+using TellaTra;
 using System;
 using System.Diagnostics;
 using System.Threading;
@@ -236,7 +237,7 @@ public partial class ProductionOptionsPage : ContentPage
 
             Console.WriteLine($"📦 Прошивка: {fwSize} байт, CRC16: 0x{fwCrc:X4}");
 
-            var cts = new CancellationTokenSource();
+            var cts = _fwCts = new CancellationTokenSource();
 
             // 1. Начало загрузки
             if (await AppShell.dataManager.AsyncForceSingleReg_Handler(cts.Token, FW_REG_COMMAND, FW_CMD_READY) != 1)
@@ -419,6 +420,7 @@ public partial class ProductionOptionsPage : ContentPage
 
     private void CancelFirmwareButton_Clicked(object sender, EventArgs e)
     {
+        _fwCts?.Cancel();
     }
     #endregion
 }
