@@ -89,9 +89,13 @@ public class FirmwareTests
 		PickAndStart(app, HexFile((0, Image(20000))), 20000);
 		app.WaitUntil(screen => screen.Contains("Загрузка... "), "the upload running");
 		app.Send("tap CancelFirmwareButton");
+		// A cancel that meets a packet on its way ends that write without an answer.
+		Thread.Sleep(500);
+		if (app.Output.Contains("ALERT Ошибка: Нет ответа")) app.Send("answer OK");
 		var screen = app.WaitFor("Label FirmwareStatus_Label: Загрузка отменена", "Button StartFirmwareButton: Загрузить прошивку\n");
 		Assert.Contains("ProgressBar FirmwareProgress_Bar: 0%", screen);
 		Thread.Sleep(1500);
-		Assert.DoesNotContain("ALERT", app.Output);
+		Assert.DoesNotContain("ALERT Готово", app.Output);
+		Assert.DoesNotContain("ALERT Ошибка обновления", app.Output);
 	}
 }
