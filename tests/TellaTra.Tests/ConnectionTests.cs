@@ -69,6 +69,6 @@ public class ConnectionTests
 		app.Send("tap Отключиться от устройства");
 		var screen = app.WaitFor("Flyout: TCP/IP сервер");
 		Assert.DoesNotContain(ModuleMenu, screen);
-		Assert.DoesNotContain("ALERT", app.Output);
+		Assert.DoesNotContain("ALERT", app.Log);
 	}
 }

@@ -95,7 +95,7 @@ public class FirmwareTests
 		var screen = app.WaitFor("Label FirmwareStatus_Label: Загрузка отменена", "Button StartFirmwareButton: Загрузить прошивку\n");
 		Assert.Contains("ProgressBar FirmwareProgress_Bar: 0%", screen);
 		Thread.Sleep(1500);
-		Assert.DoesNotContain("ALERT Готово", app.Output);
-		Assert.DoesNotContain("ALERT Ошибка обновления", app.Output);
+		Assert.DoesNotContain("ALERT Готово", app.Log);
+		Assert.DoesNotContain("ALERT Ошибка обновления", app.Log);
 	}
 }

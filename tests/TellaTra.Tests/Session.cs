@@ -104,6 +104,12 @@ public sealed class Session : IDisposable
 		get { lock (output) return output.ToString(mark, output.Length - mark); }
 	}
 
+	/// <summary>All that the app printed.</summary>
+	public string Log
+	{
+		get { lock (output) return output.ToString(); }
+	}
+
 	/// <summary>The screen as `show` prints it.</summary>
 	public string Show()
 	{
