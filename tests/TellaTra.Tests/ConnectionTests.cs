@@ -29,11 +29,7 @@ public class ConnectionTests
 	public void BluetoothConnectAsksThePassword()
 	{
 		using var app = Session.WithBluetoothDevice(out _);
-		app.Send("tap Bluetooth");
-		app.WaitFor("Picker Device_Picker: *Tordanex-GSM*");
-		app.Send("tap ConnectButton");
-		app.WaitFor("Entry PasswordEntry");
-		app.Send("type PasswordEntry 1234");
+		app.ConnectBluetooth("1234");
 		app.WaitFor(ModuleMenu);
 	}
 
@@ -41,11 +37,7 @@ public class ConnectionTests
 	public void WrongPasswordIsAskedAgain()
 	{
 		using var app = Session.WithBluetoothDevice(out _, "--password", "4321");
-		app.Send("tap Bluetooth");
-		app.WaitFor("*Tordanex-GSM*");
-		app.Send("tap ConnectButton");
-		app.WaitFor("Entry PasswordEntry");
-		app.Send("type PasswordEntry 1234");
+		app.ConnectBluetooth("1234");
 		app.WaitFor("Label ErrorLabel: ❌ Неверный пароль", "Entry PasswordEntry: ''");
 		app.Send("type PasswordEntry 4321");
 		app.WaitFor(ModuleMenu);

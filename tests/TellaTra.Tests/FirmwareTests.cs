@@ -55,11 +55,7 @@ public class FirmwareTests
 		// Over Bluetooth the device takes a second connection: there the test spoils the CRC
 		// the app wrote, as a corrupted transfer would.
 		using var app = Session.WithBluetoothDevice(out int port, "--factory");
-		app.Send("tap Bluetooth");
-		app.WaitFor("*Tordanex-GSM*");
-		app.Send("tap ConnectButton");
-		app.WaitFor("Entry PasswordEntry");
-		app.Send("type PasswordEntry 1234");
+		app.ConnectBluetooth("1234");
 		app.WaitFor("Flyout: Производство");
 		app.WaitUntil(screen => !screen.Contains("--- popup"), "the settings loaded");
 		PickAndStart(app, HexFile((0, Image(2600))), 2600);

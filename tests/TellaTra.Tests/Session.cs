@@ -83,6 +83,16 @@ public sealed class Session : IDisposable
 		return session;
 	}
 
+	/// <summary>Connects over Bluetooth to the device the radio finds and answers its password prompt.</summary>
+	public void ConnectBluetooth(string password)
+	{
+		Send("tap Bluetooth");
+		WaitFor("Picker Device_Picker: *Tordanex-GSM*");
+		Send("tap ConnectButton");
+		WaitFor("Entry PasswordEntry");
+		Send("type PasswordEntry " + password);
+	}
+
 	/// <summary>Connects over the COM port to a device stand-in on a pseudo-terminal.</summary>
 	public void ConnectComPort(params string[] options)
 	{
