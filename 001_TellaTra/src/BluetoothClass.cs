@@ -51,17 +51,21 @@ namespace TellaTra
 
         public async Task StartScan()
         {
-            // The handler only returns, and a new one is added on every scan start.
-            ble.StateChanged += (s, e) =>
-            {
-                return;
-            };
+            // The handler only returns; removing it before adding keeps one however often the
+            // scan starts.
+            ble.StateChanged -= Ble_StateChanged;
+            ble.StateChanged += Ble_StateChanged;
             // The scan timeout is in milliseconds.
             ble.Adapter.ScanTimeout = 30000; // 30 секунд
             ble.Adapter.ScanMode = Plugin.BLE.Abstractions.Contracts.ScanMode.LowPower; // Режим сканирования (низкое энергопотребление)
 
             // Запускаем сканирование
             await ble.Adapter.StartScanningForDevicesAsync();
+        }
+
+        private void Ble_StateChanged(object sender, BluetoothStateChangedArgs e)
+        {
+            return;
         }
 
         /// <summary>
@@ -180,13 +184,13 @@ namespace TellaTra
       
        
         /// <summary>
-        /// The write is started and not awaited, so a failed BLE write does not reach the caller
-        /// here; replies arrive only through Characteristics_ValueUpdated.
+        /// The Modbus master awaits the write, so a failed BLE write ends its request at once;
+        /// replies arrive only through Characteristics_ValueUpdated.
         /// </summary>
-        private void WriteHand(byte[] data, CancellationToken cancellationToken =new CancellationToken())
+        private async Task WriteHand(byte[] data, CancellationToken cancellationToken =new CancellationToken())
         {
             //Отсылаем данные в порт
-            BleCharacteristic.WriteAsync(data, cancellationToken).ConfigureAwait(false);
+            await BleCharacteristic.WriteAsync(data, cancellationToken).ConfigureAwait(false);
         }
 
         //Вызывается из Модбаса в момент когда обновляется регистр в контроллере
@@ -205,23 +209,22 @@ namespace TellaTra
         //Новая пачка бит пришла от контроллера
         private async void Characteristics_ValueUpdated(object sender, Plugin.BLE.Abstractions.EventArgs.CharacteristicUpdatedEventArgs e)
         {
-            // Each notification is treated as one complete Modbus reply; a reply split across
-            // several notifications is passed on in pieces.
+            // Each notification is passed on as it comes; the master puts a reply split across
+            // several notifications together.
             byte[] data = e.Characteristic.Value;
             if (data == null || data.Length == 0) return;
 
-            // modBusRTU_Master and dataManagerClass are read without null checks, so a
-            // notification after DisconnectDevice has cleared them throws inside an async void
-            // handler.
-            ModBusRTU_Master.MBResponse result = modBusRTU_Master.readAnswer(data, data.Length);
-            dataManagerClass.GetAnswer(result);           
+            // A notification after DisconnectDevice has cleared the master and the data manager
+            // is dropped.
+            ModBusRTU_Master.MBResponse result = modBusRTU_Master?.readAnswer(data, data.Length);
+            if (result != null) dataManagerClass?.GetAnswer(result);           
         }
 
         // Отключение
         public async void DisconnectDevice()
         {
             // The master and data manager are cleared before the awaits below, so later
-            // notifications find them null.
+            // notifications find them null and are dropped.
             modBusRTU_Master = null;
             dataManagerClass = null;
             

@@ -11,7 +11,7 @@ namespace TellaTra
     //=======================================================
     public class ModBusRTU_Master
     {
-        public delegate void WriteHandler(byte[] data, CancellationToken cancellationToken);  // Отправка пачки байт в канал связи
+        public delegate Task WriteHandler(byte[] data, CancellationToken cancellationToken);  // Отправка пачки байт в канал связи
         public delegate void SetRegHandler(ushort address, ushort value);                     // Пришло значение регистра
         public delegate void GetedErrorHandler(int Error);                                    // Ошибка обмена
 
@@ -168,7 +168,7 @@ namespace TellaTra
 
                 try
                 {
-                    if (Write != null) Write(Data, token);
+                    if (Write != null) await Write(Data, token);
                     else await PortStream.WriteAsync(Data, 0, Data.Length, token);
                 }
                 catch (OperationCanceledException)

@@ -95,7 +95,8 @@ namespace TellaTra
             lock (_lock)
             {
                 // Only one connection is tracked; a second accepted client replaces the first
-                // here, and the first loses its target for WriteHand.
+                // here, and the first is closed.
+                ConnectedClient?.Client?.Close();
                 ConnectedClient = connection;
                 
             }
@@ -144,19 +145,19 @@ namespace TellaTra
             }
             finally
             {
-                // Any end of the read loop, whether closed, cancelled or failed, stops the whole
-                // server, so a new StartAsync is needed before another client can connect.
-                CancelWait();
+                // Any end of the current client's read loop, whether closed, cancelled or failed,
+                // stops the whole server, so a new StartAsync is needed before another client can
+                // connect; a client replaced by a newer one ends without stopping it.
+                if (ConnectedClient == connection) CancelWait();
             }
         }
         //=======================================================
         // Действие на запись
         //=======================================================
-        private void WriteHand(byte[] data, CancellationToken cancellationToken = default) 
+        private Task WriteHand(byte[] data, CancellationToken cancellationToken = default) 
         {
-            // The write task is not awaited, so the caller returns before the bytes are sent and
-            // any write error is not seen here.
-            ConnectedClient.Client.GetStream().WriteAsync(data, cancellationToken);
+            // The Modbus master awaits the write, so a write error ends its request at once.
+            return ConnectedClient.Client.GetStream().WriteAsync(data, cancellationToken).AsTask();
     
         }
         //=======================================================

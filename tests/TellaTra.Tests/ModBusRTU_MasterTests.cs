@@ -14,7 +14,7 @@ public class ModBusRTU_MasterTests
 
 	public ModBusRTU_MasterTests()
 	{
-		master = new ModBusRTU_Master(1, (data, token) => sent.Add(data), (a, v) => registers.Add((a, v)), new CancellationTokenSource(), errors.Add);
+		master = new ModBusRTU_Master(1, (data, token) => { sent.Add(data); return Task.CompletedTask; }, (a, v) => registers.Add((a, v)), new CancellationTokenSource(), errors.Add);
 	}
 
 	static byte[] WithCrc(params byte[] frame)
