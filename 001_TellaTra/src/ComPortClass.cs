@@ -105,8 +105,9 @@ namespace TellaTra
 
                 dataManagerClass = new DataManagerClass(this.modBusRTU_Master);
 
-                // A new reader thread starts on every successful open; the previous loop ends only
-                // when its token is cancelled or a read returns -1.
+                // A new reader thread starts on every successful open; the previous loop ends when
+                // its token is cancelled or its closed port's read returns -1, and then reports no
+                // error, since its token is no longer the current one.
                 ComPortThread = new Thread(ComPortComm);
                 ComPortThread.Start();
 
@@ -154,26 +155,29 @@ namespace TellaTra
         /// </summary>
         public async void ComPortComm()
         {
-          
+            // The loop keeps the master and token of the open that started it, so it never reads
+            // or closes the port of a later open.
+            ModBusRTU_Master master = modBusRTU_Master;
+            CancellationTokenSource cts = cancellationTokenSource;
             byte[] DataReadArray = new byte[4096];
 
             while (true)
             {
-                int count = await modBusRTU_Master.ReadAsync(DataReadArray, 0, DataReadArray.Length, cancellationTokenSource.Token).ConfigureAwait(false);
+                int count = await master.ReadAsync(DataReadArray, 0, DataReadArray.Length, cts.Token).ConfigureAwait(false);
 
                 // Cancellation is checked before the count, so a cancelled read is never parsed or
                 // reported as an error.
-                if (cancellationTokenSource.IsCancellationRequested) break;
+                if (cts.IsCancellationRequested) break;
                 // A count of -1 from the master is handled as a lost port, error -1.
                 if (count == -1)
                 {
-                    GetedError(-1);
+                    if (cts == cancellationTokenSource) GetedError(-1);
                     break;
                 }
 
-                // Each read result is parsed as one reply, so a frame split across reads is parsed
-                // in parts.
-                ModBusRTU_Master.MBResponse result = modBusRTU_Master.readAnswer(DataReadArray, count);
+                // Each read result goes to the master, which puts a frame split across reads
+                // together before parsing it.
+                ModBusRTU_Master.MBResponse result = master.readAnswer(DataReadArray, count);
 
                 dataManagerClass.GetAnswer(result);
             }

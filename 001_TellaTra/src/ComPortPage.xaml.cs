@@ -97,6 +97,7 @@ public partial class ComPortPage : ContentPage
       {
         App.connectionContent!.SetMessage("Невозможно открыть порт "+ portName);
         App.connectionContent!.SetButtonText("OK");
+        timer.Start();
       }
     }
     /*=====================================================================================================*/
