@@ -142,9 +142,9 @@ public partial class ConnectionContent : Popup
         {
             TimerForCloseWindow.Stop();
         }
-        // Cancelling first means the token passed to CloseAsync is already cancelled.
+        // The token cancelled here is not handed to the close.
         cts.Cancel();
-        await App.connectionContent.CloseAsync(cts.Token); 
+        await App.connectionContent.CloseAsync(); 
         // Clearing the shared reference makes later SetMessage, SetProgress and SetButtonText
         // calls no-ops instead of writing to a closed popup.
         App.connectionContent = null;

@@ -88,6 +88,8 @@ namespace TellaTra
 
                     await _dispatcher.DispatchAsync(() =>
                     {
+                        // A step queued before Stop or Reset leaves the next period's count alone.
+                        if (token.IsCancellationRequested) return;
                         Counter++;
 
                         // The check uses equality; with a period of 0 or less it never matches, so
