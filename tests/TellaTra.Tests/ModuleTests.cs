@@ -85,11 +85,15 @@ public class ModuleTests
 		app.Send("type SerialNumber_Entry 70000");
 		app.Send("tap Сохранить");
 		Assert.DoesNotContain("--- popup", app.Show());
+		app.Send("type SerialNumber_Entry abc");
+		app.Send("tap Сохранить");
+		Assert.DoesNotContain("--- popup", app.Show());
 		app.Send("type SerialNumber_Entry 1");
 		app.Done("tap Обновить");
 		app.WaitFor("'4321'");
 
 		app.Done("tap Сброс к заводским");
 		app.WaitFor("Entry SerialNumber_Entry: '1001'");
+		Assert.DoesNotContain("EXCEPTION", app.Log);
 	}
 }

@@ -21,9 +21,13 @@ public sealed class Session : IDisposable
 		var start = Start("Host");
 		start.Environment["LD_PRELOAD"] = Path.Combine(Bin("Host"), "libmodemlines.so");
 		if (blePeripheral != null) start.Environment["BLE_PERIPHERAL"] = blePeripheral;
+		// Its errors join the output: an exception the app let escape prints as EXCEPTION.
+		start.RedirectStandardError = true;
 		host = Process.Start(start)!;
 		host.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+		host.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
 		host.BeginOutputReadLine();
+		host.BeginErrorReadLine();
 		WaitFor("COM порт");
 	}
 

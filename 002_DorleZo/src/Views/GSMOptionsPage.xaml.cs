@@ -76,7 +76,8 @@ namespace DorleZo.Views
             }
             AppShell.setProgressInConnectionContent(50);
 
-            if (await AppShell.dataManager.AsyncForceSingleReg_Handler(Cts.Token, 42, (ushort)GSM_timeconnect_Picker.SelectedIndex) != 1)
+            // With no time picked (the device's one is not in the list), the device's own is kept.
+            if (await AppShell.dataManager.AsyncForceSingleReg_Handler(Cts.Token, 42, (ushort)(GSM_timeconnect_Picker.SelectedIndex >= 0 ? GSM_timeconnect_Picker.SelectedIndex : AppShell.appShell.GSMOptions.GSM_timeconnect)) != 1)
             {
                 AppShell.ShowError("Нет ответа");
                 return;

@@ -69,9 +69,10 @@ public partial class ProductionOptionsPage : ContentPage
 
     private async void SaveButton_Clicked(object sender, EventArgs e)
     {
-        int serialNumber = Convert.ToInt32(SerialNumber_Entry.Text);
+        int.TryParse(SerialNumber_Entry.Text, out int serialNumber);
         // Only serial numbers from 1 to 65534 are written, since the value must fit one 16-bit
-        // register. Other values return without any message.
+        // register. Other values, and text that is no number (read as 0), return without any
+        // message.
         if (serialNumber >= UInt16.MaxValue || serialNumber <= 0) return;
 
         var cts = AppShell.openConnectionContent(Shell.Current.CurrentPage, "Идет запись данных");
@@ -401,7 +402,8 @@ public partial class ProductionOptionsPage : ContentPage
 
     /// <summary>
     /// Restores the buttons so the user can pick or start again. Start stays enabled only if an
-    /// image is still loaded.
+    /// image is still loaded. Only a cancelled upload says so and clears the progress; a failed
+    /// one keeps its status.
     /// </summary>
     private async Task ResetFirmwareUI()
     {
@@ -411,6 +413,7 @@ public partial class ProductionOptionsPage : ContentPage
             StartFirmwareButton.IsEnabled = (_firmwareData != null);
             SelectFirmwareButton.IsEnabled = true;
             CancelFirmwareButton.IsEnabled = false;
+            if (_fwCts?.IsCancellationRequested != true) return;
             FirmwareStatus_Label.Text = "Загрузка отменена";
             FirmwareStatus_Label.TextColor = Colors.Orange;
             FirmwareProgress_Bar.Progress = 0;
