@@ -221,7 +221,7 @@ namespace TellaTra
 					DorleZo.AppShell.SetWindowTypeContent SetWindowType = new DorleZo.AppShell.SetWindowTypeContent(connectionContent.SetTypeWindow);
 					DorleZo.AppShell.PasswordContent PasswordContent = new DorleZo.AppShell.PasswordContent(connectionContent.GetPassword);
 
-					DorleZo.DataManager.GetStatusTransfer GetStatusTransferDelefate = new DorleZo.DataManager.GetStatusTransfer(modBusRTU_Master.GetStatusTransfer);
+					DorleZo.DataManager.GetStatusTransfer GetStatusTransfer = new DorleZo.DataManager.GetStatusTransfer(modBusRTU_Master.GetStatusTransfer);
 					DorleZo.DataManager.ReadHoldingRegS ReadHoldingRegS = new DorleZo.DataManager.ReadHoldingRegS(modBusRTU_Master.ReadHoldingRegS);
 					DorleZo.DataManager.AsyncReadHoldingRegS AsyncReadHoldingRegS = new DorleZo.DataManager.AsyncReadHoldingRegS(modBusRTU_Master.AsyncReadHoldingRegS);
 					DorleZo.DataManager.ForceSingleReg ForceSingleReg = new DorleZo.DataManager.ForceSingleReg(modBusRTU_Master.ForceSingleReg);
@@ -233,20 +233,18 @@ namespace TellaTra
 					ModuleAssemblyLoadContext = new AssemblyLoadContext("CollectibleContext", true);
 					var CurrentAssembly = typeof(DorleZo.AppShell).Assembly;
 
-					ModuleAssemblyLoadContext = new AssemblyLoadContext("CollectibleContext", true);
-
 					// The constructor arguments must match the module AppShell constructor in
 					// order and type, since ExactBinding allows no conversions.
-					var CurrentAssemblyNane = new AssemblyName(CurrentAssembly.FullName);
+					var CurrentAssemblyName = new AssemblyName(CurrentAssembly.FullName);
 
 					// ВАЖНО: AppShell не должен обращаться к App.ModuleClass в своем конструкторе
 					ModuleClass = ModuleAssemblyLoadContext
-						.LoadFromAssemblyName(CurrentAssemblyNane)
+						.LoadFromAssemblyName(CurrentAssemblyName)
 						.CreateInstance("DorleZo.AppShell", false, BindingFlags.ExactBinding, null, new object[]
 						{
 					InterfaceName, Module_modBusRTU_Master.cancellationTokenSource, CloseConnect, DownloadPath, SetMessage, SetProgress, SetButtonText,
 					CloseContent, OpenContent, SetWindowType, PasswordContent,
-					GetStatusTransferDelefate, ReadHoldingRegS, ForceSingleReg, ForceMultipleReg, AsyncReadHoldingRegS, AsyncForceSingleReg, AsyncForceMultipleReg
+					GetStatusTransfer, ReadHoldingRegS, ForceSingleReg, ForceMultipleReg, AsyncReadHoldingRegS, AsyncForceSingleReg, AsyncForceMultipleReg
 						}, null, null);
 
 					// Runs only after ModuleClass is assigned, so code reached from CreateForm may
@@ -272,12 +270,6 @@ namespace TellaTra
 		{
 			// Создаем токен, но не в один Using.
 			CancellationTokenSource cts = new CancellationTokenSource();
-
-			var cancellationToken = cts.Token;
-
-			cancellationToken.Register(() =>
-			{
-			});
 
 			// The popup is created later on the UI thread, so connectionContent may still be null
 			// when this method returns.
@@ -319,12 +311,9 @@ namespace TellaTra
 			// Closing the window goes through the same disconnect and unload path.
 			window.Destroying += Window_Destroying;
 
-			int NowWindowWidth = LoginWindowWidth;
-			int NowWindowHeight = LoginWindowHeight;
-
 			// Устанавливаем размер окна
-			window.Width = NowWindowWidth;
-			window.Height = NowWindowHeight;
+			window.Width = LoginWindowWidth;
+			window.Height = LoginWindowHeight;
 			window.X = (displayInfo.Width / displayInfo.Density - window.Width) / 2;
 			window.Y = (displayInfo.Height / displayInfo.Density - window.Height) / 2;
 
