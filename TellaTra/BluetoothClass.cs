@@ -162,12 +162,9 @@ namespace TellaTra
             //Создаем MODBus мастер для работы с контроллером
             try
             {
-                ModBusRTU_Master.WriteHandler WriteHandler =  WriteHand;
-                ModBusRTU_Master.SetRegHandler SetRegHandler =  SetReg;
-                ModBusRTU_Master.GetedErrorHandler GetedErrorHandler =  GetedError;
                 // Slave address is 1. Outgoing frames go through WriteHand, decoded registers come
                 // back through SetReg, and errors go to GetedError.
-                this.modBusRTU_Master = new ModBusRTU_Master(1, WriteHandler, SetRegHandler, cancelToken, GetedErrorHandler);
+                this.modBusRTU_Master = new ModBusRTU_Master(1, WriteHand, SetReg, cancelToken, GetedError);
 
                 dataManagerClass = new DataManagerClass(this.modBusRTU_Master);
             }

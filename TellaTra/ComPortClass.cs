@@ -98,10 +98,8 @@ namespace TellaTra
                 SerialPORT.BaudRate = BaudRate;
                 SerialPORT.Open();
 
-                 ModBusRTU_Master.SetRegHandler SetRegHandler = SetReg;
-                 ModBusRTU_Master.GetedErrorHandler GetedErrorHandler = GetedError;
                 //Создаем MODBus мастер для работы с контроллером
-                this.modBusRTU_Master = new ModBusRTU_Master(1, SerialPORT.BaseStream, SetRegHandler, cancellationTokenSource, GetedErrorHandler);
+                this.modBusRTU_Master = new ModBusRTU_Master(1, SerialPORT.BaseStream, SetReg, cancellationTokenSource, GetedError);
 
                 dataManagerClass = new DataManagerClass(this.modBusRTU_Master);
 
@@ -133,13 +131,13 @@ namespace TellaTra
         {
             switch (Error)
             {
-                case -2:
+                case ModBusRTU_Master.ReadError.WriteError:
                     ClosePort();
-                    ComPortError(-2);
+                    ComPortError(ModBusRTU_Master.ReadError.WriteError);
                     break;
-                case -1:
+                case ModBusRTU_Master.ReadError.PortLost:
                     ClosePort();
-                    ComPortError(-1);
+                    ComPortError(ModBusRTU_Master.ReadError.PortLost);
                     break;
                 case 4:
                     ClosePort();
@@ -171,7 +169,7 @@ namespace TellaTra
                 // A count of -1 from the master is handled as a lost port, error -1.
                 if (count == -1)
                 {
-                    if (cts == cancellationTokenSource) GetedError(-1);
+                    if (cts == cancellationTokenSource) GetedError(ModBusRTU_Master.ReadError.PortLost);
                     break;
                 }
 

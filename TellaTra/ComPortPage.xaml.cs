@@ -83,14 +83,13 @@ public partial class ComPortPage : ContentPage
       // cancel button and the port share it.
       CancellationTokenSource CTS = App.MainCancellationToken = App.app.CreateFormContent(this, "Подключение к " + portName);
       App.connectionContent!.SetButtonText("Отмена");
-      GetedErrorHandler errh = new GetedErrorHandler(ConnectError);
-      if (App.ComPort!.OpenPort(portName, portBaudRate, App.MainCancellationToken, errh))
+      if (App.ComPort!.OpenPort(portName, portBaudRate, App.MainCancellationToken, ConnectError))
       {
         App.connectionContent.SetMessage("Соединение установлено");
         // OnConnect is queued to the main thread, so it runs after this handler returns.
         MainThread.BeginInvokeOnMainThread(()=>
         {
-          App.ComPort!.dataManagerClass!.OnConnect(CTS, "ComPort", true);
+          App.ComPort!.dataManagerClass!.OnConnect(CTS, ComPortClass.ComPortInterfaceName, true);
         });
       }
       else
@@ -106,7 +105,7 @@ public partial class ComPortPage : ContentPage
     private void ConnectError(int Error) // Вызывается из базового класса при ошибке в процедуре connect
     {
       // Only error -1 is handled; any other code is ignored.
-      if (Error == -1)
+      if (Error == ModBusRTU_Master.ReadError.PortLost)
       {
         if (App.connectionContent != null)
         {

@@ -38,7 +38,7 @@ namespace TellaTra
         {
             ClientConnected += ClientConnected_in;
             ClientDisconnected += ClientDisconnected_in;
-            DataReceived += TCPIPserverPage_DataReceived;
+            DataReceived += TCPIPserver_DataReceived;
 
         }
         //=======================================================
@@ -103,20 +103,9 @@ namespace TellaTra
             //запускаем событие клиента подключился
             ClientConnected?.Invoke(connection);
 
-            ModBusRTU_Master.WriteHandler WriteHandTmp;
-            WriteHandTmp = new ModBusRTU_Master.WriteHandler(WriteHand);
-
-            ModBusRTU_Master.SetRegHandler SetRegHandTmp;
-            SetRegHandTmp = new ModBusRTU_Master.SetRegHandler(SetReg);
-
-            ModBusRTU_Master.GetedErrorHandler GetedErrorHandTmp;
-            GetedErrorHandTmp = new ModBusRTU_Master.GetedErrorHandler(GetedError);
-
-
-
             // A new master and data manager are built per connection, so each client starts with
             // fresh Modbus and data state; the shared cts lets the master stop with the server.
-            modBusRTU_Master = new ModBusRTU_Master(1, WriteHandTmp, SetRegHandTmp, cts, GetedErrorHandTmp);
+            modBusRTU_Master = new ModBusRTU_Master(1, WriteHand, SetReg, cts, GetedError);
 
             //создаём объект класса менеджера данных, считанных с контроллера
             dataManagerClass = new DataManagerClass(modBusRTU_Master);
@@ -138,7 +127,6 @@ namespace TellaTra
                                                // запускаем событие приёма данных
                     DataReceived?.Invoke(connection, buffer, bytesRead);
                 }
-                ;
             }
             catch (Exception)
             {
@@ -220,7 +208,7 @@ namespace TellaTra
         //=======================================================
         // обработчик входных данных
         //=======================================================
-        async void TCPIPserverPage_DataReceived(ClientConnection client, byte[] buffer, int bytesRead)
+        async void TCPIPserver_DataReceived(ClientConnection client, byte[] buffer, int bytesRead)
         {
             if (buffer is null || bytesRead == 0)
             {
@@ -250,12 +238,11 @@ namespace TellaTra
             }
             else
             {
-                ModBusRTU_Master.MBResponse MBResponseTmp;
                 // Once the greeting is stored, every later chunk is treated as a Modbus RTU
                 // answer.
-                MBResponseTmp = modBusRTU_Master.readAnswer(buffer, bytesRead);
+                ModBusRTU_Master.MBResponse result = modBusRTU_Master.readAnswer(buffer, bytesRead);
 
-                dataManagerClass.GetAnswer(MBResponseTmp);
+                dataManagerClass.GetAnswer(result);
             }
         }
         //=======================================================
