@@ -154,7 +154,7 @@ public partial class ConnectionContent : Popup
     public void CloseContent(int TimeInMs)
     {
         TimerForCloseWindow = Microsoft.Maui.Controls.Application.Current.Dispatcher.CreateTimer();
-        TimerForCloseWindow.Interval = TimeSpan.FromMilliseconds((double)TimeInMs);
+        TimerForCloseWindow.Interval = TimeSpan.FromMilliseconds(TimeInMs);
         TimerForCloseWindow.Tick += TimerForCloseWindow_Tick;
         TimerForCloseWindow.IsRepeating = false;
         TimerForCloseWindow.Start();

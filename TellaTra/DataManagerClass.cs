@@ -114,8 +114,7 @@ namespace TellaTra
 
         public UInt16 DataManagerOnGet(UInt16 address)
         {
-            UInt16 ret = 0;
-            return (ret);
+            return 0;
         }
         /// <summary>
         /// Before a module is loaded only registers 1 and 6 are handled here; afterwards every
@@ -129,7 +128,7 @@ namespace TellaTra
             {
                 switch (address)
                 {
-                    case (UInt16)0x1:
+                    case 1:
                         // Only protocol version 1 is recorded; any other value leaves
                         // NumProtocolModBus at its last value, starting at 0.
                         if (value != 1) break;
@@ -238,8 +237,8 @@ namespace TellaTra
 
             switch (InterfaceName)
             {
-                case "TCPIP Server":
-                case "ComPort":
+                case TCPIPserverClass.TCPIPserverInterfaceName:
+                case ComPortClass.ComPortInterfaceName:
                     App.connectionContent.SetMessage("Загрузка модуля");
                     if (!await App.app.LoadModule(InterfaceName, NumProtocolModBus, modBusRTU_Master, modBusRTU_Master.cancellationTokenSource))
                     {
@@ -248,7 +247,7 @@ namespace TellaTra
                     }
                     break;
           
-                case "Bluetooth":
+                case BluetoothClass.BluetoothInterfaceName:
                   
                     //запрос пароля от пользователя
                     switch( await AskPasswordFromClient(IsFirstLoad, CTS))
