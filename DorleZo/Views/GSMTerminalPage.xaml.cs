@@ -360,7 +360,7 @@ namespace DorleZo.Views
 
             if (currentGsmDataLog.LogLen == 0) return ;//нечего выводить
 
-            string LogString = ParseCircularLog(currentGsmDataLog.Log, currentGsmDataLog.LogLen, currentGsmDataLog.LogStart); ;
+            string LogString = ParseCircularLog(currentGsmDataLog.Log, currentGsmDataLog.LogLen, currentGsmDataLog.LogStart);
 
      
 

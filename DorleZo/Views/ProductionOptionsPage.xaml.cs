@@ -276,8 +276,8 @@ public partial class ProductionOptionsPage : ContentPage
                 // next counts 10, even though both carry 13 registers.
                 int packetLen = Math.Min(26, remaining);
 
-                ushort[] packet = new ushort[13];
-                for (int i = 0; i < 13; i++)
+                ushort[] packet = new ushort[FW_REG_DATA_COUNT];
+                for (int i = 0; i < FW_REG_DATA_COUNT; i++)
                 {
                     int idx = (int)bytesSent + i * 2;
                     // Bytes go in little-endian pairs, so 0x12, 0x34 becomes register value
@@ -286,7 +286,7 @@ public partial class ProductionOptionsPage : ContentPage
                     if (idx + 1 < _firmwareData.Length)
                         packet[i] = (ushort)((_firmwareData[idx + 1] << 8) | _firmwareData[idx]);
                     else if (idx < _firmwareData.Length)
-                        packet[i] = (ushort)_firmwareData[idx];
+                        packet[i] = _firmwareData[idx];
                     else
                         packet[i] = 0x0000;
                 }
